@@ -24,12 +24,27 @@ namespace Tests
 			Assert.Equal(expected, field.GetAsColumnDefinition().Type);
 		}
 
-		[Fact]
-		public void GetObjectParsesByTypeAndGivesNullForWhatDoesNotParse()
+		/// <summary>
+		/// Runs a test in a culture whose decimal separator is a comma.
+		/// </summary>
+		internal static void InFinnish(Action test)
 		{
 			var culture = Thread.CurrentThread.CurrentCulture;
 			Thread.CurrentThread.CurrentCulture = new CultureInfo("fi-FI");
 			try
+			{
+				test();
+			}
+			finally
+			{
+				Thread.CurrentThread.CurrentCulture = culture;
+			}
+		}
+
+		[Fact]
+		public void GetObjectParsesByTypeAndGivesNullForWhatDoesNotParse()
+		{
+			InFinnish(() =>
 			{
 				Assert.Equal(24.5, new Field("d", "System.Double").GetObject("24.5"));
 				Assert.Equal(7, new Field("i", "System.Int32").GetObject("7"));
@@ -38,11 +53,7 @@ namespace Tests
 				Assert.Null(new Field("t", "System.DateTime").GetObject(" "));
 				Assert.Null(new Field("d", "System.Double").GetObject("tall"));
 				Assert.Equal("tall", new Field("s", "System.String").GetObject("tall"));
-			}
-			finally
-			{
-				Thread.CurrentThread.CurrentCulture = culture;
-			}
+			});
 		}
 	}
 
@@ -81,10 +92,13 @@ namespace Tests
 			{
 				var layer = JObject.FromObject(new { name = "Towers", geometryType = declared });
 
-				var item = Collection(0, 1, 2, 3, 4).GetAsDataItem(feature, layer, "geometry");
+				FieldTests.InFinnish(() =>
+				{
+					var item = Collection(0, 1, 2, 3, 4).GetAsDataItem(feature, layer, "geometry");
 
-				Assert.Equal(new object[] { 4, "Mast", 1.5, 2.5, "Towers" },
-					new[] { item.GetValue(0), item.GetValue(1), item.GetValue(2), item.GetValue(3), item.GetValue(4) });
+					Assert.Equal(new object[] { 4, "Mast", 1.5, 2.5, "Towers" },
+						new[] { item.GetValue(0), item.GetValue(1), item.GetValue(2), item.GetValue(3), item.GetValue(4) });
+				});
 			}
 		}
 

@@ -140,30 +140,30 @@ namespace ArcGISDataSource
 				case "esriGeometryPolyline":
 					foreach (var row in jsonData)
 					{
-						x = row.Value[0]?[0]?[0]?.ToString();
-						y = row.Value[0]?[0]?[1]?.ToString();
+						x = row.Value[0]?[0]?[0]?.Value<string>();
+						y = row.Value[0]?[0]?[1]?.Value<string>();
 					}
 					break;
 				case "esriGeometryPoint":
-					x = jsonData["x"].ToString();
-					y = jsonData["y"].ToString();
+					x = jsonData["x"].Value<string>();
+					y = jsonData["y"].Value<string>();
 					break;
 				case "esriGeometryMultiPoint":
 					foreach (var row in jsonData)
 					{
-						x = row.Value[0]?[0]?.ToString();
-						y = row.Value[0]?[1]?.ToString();
+						x = row.Value[0]?[0]?.Value<string>();
+						y = row.Value[0]?[1]?.Value<string>();
 					}
 					break;
 				case "esriGeometryEnvelope":
-					x = jsonData["xmin"]?.ToString();
-					y = jsonData["ymin"]?.ToString();
+					x = jsonData["xmin"]?.Value<string>();
+					y = jsonData["ymin"]?.Value<string>();
 					break;
 				case "esriGeometryPolygon":
 					foreach (var row in jsonData)
 					{
-						x = row.Value[0]?[0]?[0]?.ToString();
-						y = row.Value[0]?[0]?[1]?.ToString();
+						x = row.Value[0]?[0]?[0]?.Value<string>();
+						y = row.Value[0]?[0]?[1]?.Value<string>();
 					}
 					break;
 				default:
