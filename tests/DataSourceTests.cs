@@ -77,6 +77,7 @@ namespace Tests
 				"4\tTower D\t80\t1262304000000\t23.5\t61.5\tTowers",
 				"5\tMast E\t12.5\t1609459200000\t22.25\t60.45\tTowers" }, Lines(m_server.ConnectionString, "0;*;;5"));
 			Assert.Equal(4, Lines(m_server.ConnectionString, "0;*;;3").Count());
+			Assert.Equal(6, Lines(m_server.ConnectionString, "0;NAME").Count());
 		}
 
 		[Fact]

@@ -112,6 +112,10 @@ namespace Tests
 
 			Assert.Equal(new object[] { null, "Park", 1.5, 2.5, null },
 				new[] { item.GetValue(0), item.GetValue(1), item.GetValue(2), item.GetValue(3), item.GetValue(4) });
+
+			item = Collection(1, 2, 3).GetAsDataItem(JObject.Parse("{attributes: {NAME: 'Park'}}"), layer, "geometry");
+
+			Assert.Equal(new object[] { "Park", null, null }, new[] { item.GetValue(1), item.GetValue(2), item.GetValue(3) });
 		}
 	}
 }

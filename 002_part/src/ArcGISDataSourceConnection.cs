@@ -295,8 +295,9 @@ namespace ArcGISDataSource
 					ids = String.Join(",", objectIds, startingId, numberOfIds);
 				} while (ids.Length > 0);
 			}else{
+				int itemMaxCount = m_itemMaxCount > 0 ? m_itemMaxCount : int.MaxValue;
 				int resultOffset = 0;
-				int resultRecordCount = supportsPagination ? Math.Min(m_itemMaxCount, maxRecordCount) : 0;
+				int resultRecordCount = supportsPagination ? Math.Min(itemMaxCount, maxRecordCount) : 0;
 
 				do {
 					url = m_itemId.ToString() + "/query";
@@ -338,9 +339,9 @@ namespace ArcGISDataSource
 
 					if (supportsPagination) {
 						resultOffset += resultRecordCount;
-						resultRecordCount = Math.Min(resultRecordCount, m_itemMaxCount - resultOffset);
+						resultRecordCount = features.Count() < resultRecordCount ? 0 : Math.Min(resultRecordCount, itemMaxCount - resultOffset);
 					}
-				} while (resultRecordCount > 0 && resultOffset < m_itemMaxCount);
+				} while (resultRecordCount > 0 && resultOffset < itemMaxCount);
 			}
 		}
 

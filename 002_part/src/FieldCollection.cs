@@ -66,7 +66,7 @@ namespace ArcGISDataSource
 						name = name.Substring(9);
 						token = geometrySubtoken;
 
-						if (token == "geometry"){
+						if (token == "geometry" && feature[token]?.HasValues == true){
 							var geometryType = layer["geometryType"].ToString();
 
 							if (String.IsNullOrEmpty(geometryType)){
