@@ -21,7 +21,7 @@ namespace ArcGISDataSource
 		private FieldCollection m_fields;
 		private string[] m_requestedColumns;
 		private Dictionary<string, string> m_columnConversionRules;
-		private int m_itemId;
+		private int m_layerId;
 		private int m_itemMaxCount;
 		private string m_whereCondition;
 		private bool m_includeGeometry;
@@ -60,7 +60,7 @@ namespace ArcGISDataSource
 
 			string[] parts = selectStatement.Split(';');
 
-			m_itemId = int.Parse(parts[0]);
+			m_layerId = int.Parse(parts[0]);
 
 			if (parts[1] == "*")
 			{
@@ -109,7 +109,7 @@ namespace ArcGISDataSource
 		/// <returns>The metadata</returns>
 		public IEnumerable<ColumnDefinition> GetAvailableColumns()
 		{
-			string url = m_itemId.ToString() + "?f=json";
+			string url = m_layerId.ToString() + "?f=json";
 
 			if (m_jsonLayer == null)
 			{
@@ -206,7 +206,7 @@ namespace ArcGISDataSource
 
 			if (m_jsonLayer == null)
 			{
-				url = m_itemId.ToString() + "?&f=json";
+				url = m_layerId.ToString() + "?&f=json";
 				m_jsonLayer = m_connection.Get(url);
 			}
 
@@ -225,7 +225,7 @@ namespace ArcGISDataSource
 			string requestedFields = m_fields.GetAsString();
 
 			if (!supportsPagination && m_itemMaxCount > maxRecordCount){
-				url = m_itemId.ToString() + "/query?where=" +
+				url = m_layerId.ToString() + "/query?where=" +
 					HttpUtility.UrlEncode(m_whereCondition) +
 					"&returnIdsOnly=true&f=json";
 
@@ -256,7 +256,7 @@ namespace ArcGISDataSource
 				string ids = String.Join(",", objectIds, startingId, numberOfIds);
 
 				do {
-					url = m_itemId.ToString() + "/query";
+					url = m_layerId.ToString() + "/query";
 					m_connection.Debugger.Log("Retrieving: " + url);
 
 					string postBody = "";
@@ -300,7 +300,7 @@ namespace ArcGISDataSource
 				int resultRecordCount = supportsPagination ? Math.Min(itemMaxCount, maxRecordCount) : 0;
 
 				do {
-					url = m_itemId.ToString() + "/query";
+					url = m_layerId.ToString() + "/query";
 					m_connection.Debugger.Log("Retrieving: " + url);
 
 					string postBody = "";
@@ -373,7 +373,7 @@ namespace ArcGISDataSource
 			return result.ToArray();
 		}
 
-		private static bool AcceptAnyCertificate(object sender, X509Certificate certification, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+		private static bool AcceptAnyCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
 		{
     		return true;
 		}

@@ -16,7 +16,7 @@ namespace ArcGISDataSource {
 			m_token = token;
 
 			Name = m_token["name"].Value<string>();
-			DataType = DeterimineType(token["type"].Value<string>());
+			DataType = DetermineType(token["type"].Value<string>());
 		}
 
 		public Field(JToken token, string type)
@@ -77,7 +77,7 @@ namespace ArcGISDataSource {
 			return strValue;
 		}
 
-		private Type DeterimineType(string strType)
+		private Type DetermineType(string strType)
 		{
 			string search = strType.ToLower();
 			if (search.EndsWith("double"))
